@@ -202,12 +202,13 @@ namespace CSharpUpdater.Steps
         private void RemoveArgumentKeepingPossibleSideEffects(ArgumentSyntax argToRemove, int argumentCount, int argIndexToRemove, string name, SourcePosition position)
         {
             var source = argToRemove.GetLocation().GetLineSpan().AsSourceRange();
-            // Extends the range one column to take in the separator that follows the argument.
-            source = new SourceRange(source.Start, new SourcePosition(source.End.Line, source.End.Column +1)); // add the comma
+            // Extends the range one column, to the separator that follows the argument; the move below, with
+            // InclusiveRange false, takes the argument alone and the inserts at its two ends.
+            source = new SourceRange(source.Start, new SourcePosition(source.End.Line, source.End.Column +1));
             var varName = UniqueNameProvider.Instance.MakeName(name, source.Start.Line, source.Start.Column);
             // The argument text is moved to the statement start, then wrapped below into "var name
             // = expr; " so its evaluation still happens, before the call.
-            var update = UpdateCollector.Move(new SourceRange(source.Start, new SourcePosition(source.End.Line, source.End.Column + 1)), position);
+            var update = UpdateCollector.Move(source, position);
             update.InclusiveRange = false;
             UpdateCollector.Insert(source.Start, "var " + varName + " = ");
             UpdateCollector.Insert(source.End, "; ");

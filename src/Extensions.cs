@@ -46,8 +46,8 @@ namespace CSharpUpdater.Extensions
 
         public static string PathAndLocation(this SyntaxNode node)
         {
-            var span = node.GetLocation().GetLineSpan();
-            return span.Path + "(" + (span.StartLinePosition.Line + 1) + "," + (span.StartLinePosition.Character + 1) + ")";
+            var position = node.AsSourcePosition();
+            return node.SyntaxTree.FilePath + "(" + position.Line + "," + position.Column + ")";
         }
 
         public static MemberReferenceSpec AsMemberReferenceSpec(this ISymbol symbol)

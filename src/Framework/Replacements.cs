@@ -79,19 +79,28 @@ namespace APIUpdater.Framework.Core.Replacements
                 i => (From: Offset(i.Moved.Range.Start), To: Offset(i.Moved.Range.End) + (i.Moved.InclusiveRange ? 1 : 0)));
             var insertionsAt = insertions.ToLookup(i => Offset(i.At));
 
-            MoveUpdate MovedWith(int offset) => moves.FirstOrDefault(m => m.Value.From <= offset && offset <= m.Value.To).Key;
+            // The move that takes each offset's inserts and each offset's character; null where they stay.
+            var insertsMovedWith = new MoveUpdate[text.Length + 1];
+            var characterMovedWith = new MoveUpdate[text.Length + 1];
+            foreach (var move in moves)
+                for (var i = move.Value.From; i <= move.Value.To; i++)
+                {
+                    insertsMovedWith[i] = move.Key;
+                    if (i < move.Value.To)
+                        characterMovedWith[i] = move.Key;
+                }
 
             string Render(int from, int to, MoveUpdate owner)
             {
                 var result = new StringBuilder();
                 for (var offset = from; offset <= to; offset++)
                 {
-                    if (MovedWith(offset) == owner)
+                    if (insertsMovedWith[offset] == owner)
                     {
                         foreach (var insertion in insertionsAt[offset])
                             result.Append(insertion.Moved == null ? insertion.Text : Render(moves[insertion.Moved].From, moves[insertion.Moved].To, insertion.Moved));
                     }
-                    if (offset < to && !removed[offset] && (owner != null || MovedWith(offset) == null || moves[MovedWith(offset)].To == offset))
+                    if (offset < to && !removed[offset] && characterMovedWith[offset] == owner)
                         result.Append(text[offset]);
                 }
                 return result.ToString();

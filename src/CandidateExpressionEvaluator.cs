@@ -104,7 +104,7 @@ namespace CSharpUpdater.Steps
         public override ValidationResult VisitPostfixUnaryExpression (PostfixUnaryExpressionSyntax node)
         {
             // The x! form passes through to the operand. Other postfix operators yield values.
-            return node.Kind () == SyntaxKind.SuppressNullableWarningExpression ? ValidationResult.PotentialCandidate : ValidationResult.NoPossibleTypeReference;
+            return node.Kind () == SyntaxKind.SuppressNullableWarningExpression ? node.Operand.Accept (this) : ValidationResult.NoPossibleTypeReference;
         }
 
         internal enum ValidationResult

@@ -33,9 +33,8 @@ namespace CSharpUpdater.Steps
             var updateConfig = ConfiguredUpdateFor(node.Expression, out method);
             if (updateConfig == null) return;
             ProcessInvocation(node, method.Name, updateConfig.Removals);
-            // Assigned on every matched call, so the last matched call decides whether another
-            // round is requested.
-            RequiresAnotherPass = updateConfig.ForceUpdateRound;
+            // A matched call that asks for another round keeps the request for the rest of the file.
+            RequiresAnotherPass |= updateConfig.ForceUpdateRound;
         }
 
         public override void VisitMemberAccessExpression(MemberAccessExpressionSyntax node)
@@ -94,6 +93,12 @@ namespace CSharpUpdater.Steps
                                                                                            ancestor.Kind() == SyntaxKind.PropertyDeclaration ||
                                                                                            ancestor.Kind() == SyntaxKind.MethodDeclaration ||
                                                                                            ancestor.Kind() == SyntaxKind.ConstructorDeclaration ||
+                                                                                           ancestor.Kind() == SyntaxKind.FieldDeclaration ||
+                                                                                           ancestor.Kind() == SyntaxKind.EventFieldDeclaration ||
+                                                                                           ancestor.Kind() == SyntaxKind.IndexerDeclaration ||
+                                                                                           ancestor.Kind() == SyntaxKind.OperatorDeclaration ||
+                                                                                           ancestor.Kind() == SyntaxKind.ConversionOperatorDeclaration ||
+                                                                                           ancestor.Kind() == SyntaxKind.PrimaryConstructorBaseType ||
                                                                                            ancestor.Kind() == SyntaxKind.DestructorDeclaration);
             // In these contexts no statement can be inserted before the call, so arguments with
             // possible side effects are commented out instead of moved into variables.
@@ -101,6 +106,12 @@ namespace CSharpUpdater.Steps
                                     placeWhereStatementIsNecessary.Kind() == SyntaxKind.MethodDeclaration ||
                                     placeWhereStatementIsNecessary.Kind() == SyntaxKind.ConstructorDeclaration ||
                                     placeWhereStatementIsNecessary.Kind() == SyntaxKind.DestructorDeclaration ||
+                                    placeWhereStatementIsNecessary.Kind() == SyntaxKind.FieldDeclaration ||
+                                    placeWhereStatementIsNecessary.Kind() == SyntaxKind.EventFieldDeclaration ||
+                                    placeWhereStatementIsNecessary.Kind() == SyntaxKind.IndexerDeclaration ||
+                                    placeWhereStatementIsNecessary.Kind() == SyntaxKind.OperatorDeclaration ||
+                                    placeWhereStatementIsNecessary.Kind() == SyntaxKind.ConversionOperatorDeclaration ||
+                                    placeWhereStatementIsNecessary.Kind() == SyntaxKind.PrimaryConstructorBaseType ||
                                     placeWhereStatementIsNecessary.Kind() == SyntaxKind.CoalesceExpression ||
                                     placeWhereStatementIsNecessary.Kind() == SyntaxKind.ConditionalExpression;
 
@@ -270,6 +281,7 @@ namespace CSharpUpdater.Steps
             if (argument.Expression is LiteralExpressionSyntax) return true;
             var symbol = SymbolInfoFor(argument.Expression);
             return symbol.Symbol != null && 
+                argument.Expression.DescendantNodes().All(node => node is IdentifierNameSyntax || node is MemberAccessExpressionSyntax || node is ThisExpressionSyntax) &&
                 (symbol.Symbol.Kind == SymbolKind.Local || 
                  symbol.Symbol.Kind == SymbolKind.Parameter || 
                  symbol.Symbol.Kind == SymbolKind.Field);

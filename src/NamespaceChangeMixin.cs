@@ -82,11 +82,11 @@ namespace CSharpUpdater.Steps
                    i >= 0; i--)
             {
 				// Leaves the length of the prefix before part i, e.g. "A.B.C" at i = 2 leaves 3
-				// for "A.B"; Compare checks the config namespace against that prefix.
+				// for "A.B"; the config namespace must be that whole prefix.
 				partialNamesLength = partialNamesLength - (nameParts[i].Length + 1);
                 ret = configs.FirstOrDefault(
                     u => u.Source.EntityName == nameParts[i] &&
-					(i == 0 || string.Compare(u.Source.Namespace ?? string.Empty, 0, partialNames, 0, partialNamesLength) == 0));
+					(i == 0 || (u.Source.Namespace ?? string.Empty).Length == partialNamesLength && string.Compare(u.Source.Namespace ?? string.Empty, 0, partialNames, 0, partialNamesLength) == 0));
                 matchedPartNameIndex = i;
             }
             // A final match whose generic arity still disagrees is rejected, returning null.

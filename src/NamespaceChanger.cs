@@ -191,9 +191,8 @@ namespace CSharpUpdater.Steps
 
             movedFromNamespaces.Add (updateToBeApplied.Config.Source.Namespace);
 
-            // Overwritten on each update, so only the last applied config decides whether another
-            // pass is needed.
-            RequiresAnotherPass = updateToBeApplied.Config.ForceUpdateRound;
+            // An applied config that asks for another pass keeps the request for the rest of the file.
+            RequiresAnotherPass |= updateToBeApplied.Config.ForceUpdateRound;
 
             UpdaterContext.State |= APIUpdaterState.UpdatesMade;
 

@@ -49,6 +49,9 @@ namespace Lib
         [InlineData("void M() { api.Clear(Next(), Other()); }", "void M() { var clear_6_26 = Next(); var clear_6_34 = Other(); api.Clear(); }")]
         // No statement can go before an expression body or a conditional branch: the argument is commented out.
         [InlineData("int P => api.Get(Next(), 2); int M() { return ok ? api.Get(Next(), 2) : 0; }", "int P => api.Get(/*APIUpdater: Next(),*/ 2); int M() { return ok ? api.Get(/*APIUpdater: Next(),*/ 2) : 0; }")]
+        // Nor before a field initializer, an indexer, an operator or a primary constructor's base arguments.
+        [InlineData("static int f = new Lib.Api().Get(N(), 2); static int N() => 1; int this[int i] => api.Get(Next(), i); public static int operator +(C c, int i) => c.api.Get(i, 2); class D() : B(new Lib.Api().Get(N(), 2)); class B(int b);",
+                    "static int f = new Lib.Api().Get(/*APIUpdater: N(),*/ 2); static int N() => 1; int this[int i] => api.Get(/*APIUpdater: Next(),*/ i); public static int operator +(C c, int i) => c.api.Get(2); class D() : B(new Lib.Api().Get(/*APIUpdater: N(),*/ 2)); class B(int b);")]
         // A single statement gets braces around it and its new variable.
         [InlineData("void M() { if (ok) api.Draw(1, Next()); }", "void M() { if (ok) { var draw_6_36 = Next(); api.Draw(1); } }")]
         // A call of the new overload.

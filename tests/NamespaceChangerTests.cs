@@ -63,6 +63,16 @@ namespace Old.Ns { public class Keep { } }";
         }
 
         [Fact]
+        public void MatchesTheWholeNamespaceOfAQualifiedName()
+        {
+            var updated = new Workspace(Api, @"{ ""MoveToNamespace"": [
+    { ""Source"": { ""Namespace"": ""Old.Ns.Sub"", ""EntityName"": ""Foo"" }, ""Target"": ""Other.Ns"" },
+    { ""Source"": { ""Namespace"": ""Old.Ns"", ""EntityName"": ""Foo"" }, ""Target"": ""New.Ns"" } ] }").Run("class C { Old.Ns.Foo f; }")[0];
+
+            Assert.Equal("class C { New.Ns.Foo f; }", updated);
+        }
+
+        [Fact]
         public void LeavesAGenericNameOfAnotherArityAlone()
         {
             Assert.Equal("class C { Bar b; }", workspace.Run("class C { Bar b; }")[0]);

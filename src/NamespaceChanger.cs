@@ -42,9 +42,8 @@ namespace CSharpUpdater.Steps
         {
 			if (node.Alias != null)
 			{
-				var ali = node.Alias.Name as SimpleNameSyntax;
 				// Add throws if two aliases in the same tree share a name.
-				aliasedTypes.Add(ali.Identifier.Text, node);
+				aliasedTypes.Add(node.Alias.Name.Identifier.Text, node);
 				// Only the aliased name is visited, so aliases never enter unusedNamespace and are
 				// never removed as unused namespaces.
 				node.Name.Accept(this);
@@ -74,8 +73,8 @@ namespace CSharpUpdater.Steps
             // moved type. An unused using for an unrelated namespace is kept.
             var usingsToBeRemoved = from nsPair in unusedNamespace
                                     where movedFromNamespaces.Contains (nsPair.Key)
-									from pair in nsPair.Value
-									select pair;
+									from directive in nsPair.Value
+									select directive;
 			foreach (var us in usingsToBeRemoved)
 				UpdateCollector.Remove(us.AsSourceRange());
 
@@ -221,24 +220,24 @@ namespace CSharpUpdater.Steps
 			// Collects every qualified name in the tree rooted at this alias, e.g. A.X and A.Y for
 			// alias A. The outermost qualified name is taken and deduplicated by its rightmost
 			// identifier.
-			var idendifierOfInterest = typeNode
+			var qualifiedNamesOfInterest = typeNode
 				.SyntaxTree
 				.GetRoot()
 				.DescendantNodes().OfType<IdentifierNameSyntax>()
-				.Where(i => i.Identifier.Text == (updateToBeApplied.RootAlias.Alias.Name as SimpleNameSyntax).Identifier.Text)
+				.Where(i => i.Identifier.Text == updateToBeApplied.RootAlias.Alias.Name.Identifier.Text)
 				.Where(id => (id.Parent as QualifiedNameSyntax)?.Left == id)
 				.Select(id => id.Ancestors().OfType<QualifiedNameSyntax>().Last())
 				.Distinct(IdentifierComparer.Instance);
 
 
-			var targetNamespaces = from name in idendifierOfInterest
-								  let key = new NamespaceChangeMixin(name.Right, aliasedTypes, Configuration.MoveToNamespace).Config?.Target
-								  where key != null
-									select key;
+			var targetNamespaces = from name in qualifiedNamesOfInterest
+								  let target = new NamespaceChangeMixin(name.Right, aliasedTypes, Configuration.MoveToNamespace).Config?.Target
+								  where target != null
+									select target;
 			
 				
 			// The alias is touched only if every type reached through it has a configured move.
-			var allNamespacesCanBeChanged = targetNamespaces.Count() == idendifierOfInterest.Count();
+			var allNamespacesCanBeChanged = targetNamespaces.Count() == qualifiedNamesOfInterest.Count();
 
 			if (allNamespacesCanBeChanged)
 			{
@@ -266,10 +265,10 @@ namespace CSharpUpdater.Steps
 
         bool IsAliasedTypeSimpleReference(ExpressionSyntax typeNode)
         {
-			var typeNAme = typeNode as IdentifierNameSyntax;
+			var typeName = typeNode as IdentifierNameSyntax;
 
             return
-                typeNAme != null && aliasedTypes.ContainsKey(typeNAme.Identifier.Text);
+                typeName != null && aliasedTypes.ContainsKey(typeName.Identifier.Text);
         }
 
         void CollectNamespaceUsage (ExpressionSyntax typeNode)

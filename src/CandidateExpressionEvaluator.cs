@@ -81,9 +81,7 @@ namespace CSharpUpdater.Steps
 
         public override ValidationResult VisitCastExpression (CastExpressionSyntax node)
         {
-            var typeEval = node.Type.Accept (this);
-
-            return typeEval;
+            return node.Type.Accept (this);
         }
 
         public override ValidationResult VisitMemberAccessExpression (MemberAccessExpressionSyntax node)

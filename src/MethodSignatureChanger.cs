@@ -102,7 +102,7 @@ namespace CSharpUpdater.Steps
                                                                                            ancestor.Kind() == SyntaxKind.DestructorDeclaration);
             // In these contexts no statement can be inserted before the call, so arguments with
             // possible side effects are commented out instead of moved into variables.
-            var isPartOfStatement = placeWhereStatementIsNecessary.Kind() == SyntaxKind.PropertyDeclaration ||
+            var noStatementBefore = placeWhereStatementIsNecessary.Kind() == SyntaxKind.PropertyDeclaration ||
                                     placeWhereStatementIsNecessary.Kind() == SyntaxKind.MethodDeclaration ||
                                     placeWhereStatementIsNecessary.Kind() == SyntaxKind.ConstructorDeclaration ||
                                     placeWhereStatementIsNecessary.Kind() == SyntaxKind.DestructorDeclaration ||
@@ -120,7 +120,7 @@ namespace CSharpUpdater.Steps
             // unmodified source, so removals do not shift later indexes.
             foreach (var argIndexToRemove in removals)
             {
-                RemoveArgument(placeInvocationStarts, invocation.ArgumentList, argIndexToRemove, methodName, isPartOfStatement);
+                RemoveArgument(placeInvocationStarts, invocation.ArgumentList, argIndexToRemove, methodName, noStatementBefore);
             }
 
         }
@@ -260,11 +260,11 @@ namespace CSharpUpdater.Steps
             {
                 // For the first argument the range runs from the comma after it to the next
                 // argument's start; positions are built one-based here.
-                var start = (argIndexToRemove + 1 < argumentCount) ? Invocation.ArgumentList.Arguments.ElementAt(argIndexToRemove + 1).GetLocation().GetLineSpan().StartLinePosition.AsSourcePositionOffsetedByOne() :
-                                                                     Invocation.ArgumentList.Arguments.ElementAt(argIndexToRemove).GetLocation().GetLineSpan().EndLinePosition.AsSourcePositionOffsetedByOne();
+                var end = (argIndexToRemove + 1 < argumentCount) ? Invocation.ArgumentList.Arguments.ElementAt(argIndexToRemove + 1).GetLocation().GetLineSpan().StartLinePosition.AsSourcePositionOffsetedByOne() :
+                                                                   Invocation.ArgumentList.Arguments.ElementAt(argIndexToRemove).GetLocation().GetLineSpan().EndLinePosition.AsSourcePositionOffsetedByOne();
 
-                var end = Invocation.ArgumentList.ChildTokens().ElementAt(argIndexToRemove + 1).AsSourceRange().Start;
-                return new SourceRange(end, start);
+                var start = Invocation.ArgumentList.ChildTokens().ElementAt(argIndexToRemove + 1).AsSourceRange().Start;
+                return new SourceRange(start, end);
             }
         }
 

@@ -1,5 +1,6 @@
 using APIUpdater.Framework.Configuration;
 using APIUpdater.Framework.Core.Replacements;
+using APIUpdater.Framework.Log;
 using APIUpdater.Framework.Util;
 using CSharpUpdater.Extensions;
 using Microsoft.CodeAnalysis;
@@ -46,13 +47,12 @@ namespace CSharpUpdater.Steps
             if (node.Parent.IsKind(SyntaxKind.InvocationExpression)) return;
             IMethodSymbol method;
             if (ConfiguredUpdateFor(node, out method) == null) return;
-            UpdaterContext.Listener.Log(APIUpdater.Framework.Log.LogLevel.Error, "{0}: delegates to method '{1}' cannot be automatically updated (signature change). Please, fix this manually.",
+            UpdaterContext.Listener.Log(LogLevel.Error, "{0}: delegates to method '{1}' cannot be automatically updated (signature change). Please, fix this manually.",
                 node.PathAndLocation(), method);
         }
 
         private MethodSignatureChangeConfig ConfiguredUpdateFor(ExpressionSyntax expression, out IMethodSymbol resolvedMethod)
         {
-            MemberReferenceSpec candidate;
             var expressionAsString = expression.ToString();
 			// A cheap text filter on the member name avoids asking the semantic model about
 			// expressions that cannot match any configured change.
@@ -64,7 +64,7 @@ namespace CSharpUpdater.Steps
             // Unresolved symbols are skipped; resolvedMethod may still be null here even when a
             // symbol exists but is not a method.
             if (symbol.Symbol == null) return null;
-            candidate = symbol.Symbol.AsMemberReferenceSpec();
+            var candidate = symbol.Symbol.AsMemberReferenceSpec();
 			// SingleOrDefault throws if two configurations match the same member, so
 			// configurations must not overlap.
 			return candidateConfigs.SingleOrDefault(signatureChange => signatureChange.Source.Matches(candidate));
@@ -202,7 +202,7 @@ namespace CSharpUpdater.Steps
             var removalEnd = toBeRemoved.AsSourceRange().End;
             // Removing the first of several arguments stops just before the next argument, taking
             // the following comma with it, e.g. f(a, b) becomes f(b).
-            if (toBeRemoved == arguments.Arguments.First() && toBeRemoved != arguments.Arguments.Last()) // we are removing the first (polssibly only) argument, in this case we don't remove the comma
+            if (toBeRemoved == arguments.Arguments.First() && toBeRemoved != arguments.Arguments.Last()) // we are removing the first of several arguments, in this case the comma after it goes too
             {
                 var sourcePosition = arguments.Arguments.ElementAt(toBeRemovedIndex+1).AsSourcePosition();
                 removalEnd = new SourcePosition(sourcePosition.Line, sourcePosition.Column - 1);

@@ -11,7 +11,7 @@ using Microsoft.CodeAnalysis.CSharp;
 namespace CSharpUpdater
 {
     /// <summary>
-    /// The start: CSharpUpdater configuration.json file.cs... [reference.dll...]. Updates the files against the
+    /// Command line: CSharpUpdater configuration.json file.cs... [reference.dll...]. Updates the files against the
     /// API of the reference assemblies, writes each changed file back in place and prints its path.
     /// </summary>
     public static class Program

@@ -9,7 +9,7 @@ namespace CSharpUpdater.Tests
 {
     /// <summary>
     /// A temporary folder with an API assembly built from source, a configuration and the files to update, run
-    /// through the program's start.
+    /// through the program.
     /// </summary>
     class Workspace
     {
@@ -27,7 +27,7 @@ namespace CSharpUpdater.Tests
         public string Output { get; private set; }
 
         /// <summary>
-        /// Writes the sources as File0.cs, File1.cs... and runs the start on them; returns their updated texts.
+        /// Writes the sources as File0.cs, File1.cs... and runs the program on them; returns their updated texts.
         /// </summary>
         public string[] Run(params string[] sources)
         {

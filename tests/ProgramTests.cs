@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CSharpUpdater.Tests
 {
-    public class StartTests
+    public class ProgramTests
     {
         [Fact]
         public void UpdatesTheExampleInPlaceAndPrintsTheChangedFile()

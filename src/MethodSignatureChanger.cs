@@ -202,7 +202,7 @@ namespace CSharpUpdater.Steps
             var removalEnd = toBeRemoved.AsSourceRange().End;
             // Removing the first of several arguments stops just before the next argument, taking
             // the following comma with it, e.g. f(a, b) becomes f(b).
-            if (toBeRemoved == arguments.Arguments.First() && toBeRemoved != arguments.Arguments.Last()) // we are removing the first of several arguments, in this case the comma after it goes too
+            if (toBeRemoved == arguments.Arguments.First() && toBeRemoved != arguments.Arguments.Last())
             {
                 var sourcePosition = arguments.Arguments.ElementAt(toBeRemovedIndex+1).AsSourcePosition();
                 removalEnd = new SourcePosition(sourcePosition.Line, sourcePosition.Column - 1);
